@@ -184,9 +184,9 @@ public static class Core
             // On timeout the process is killed if possible and -999 is returned. ChkSig relies on
             // that value to skip its retry.
             if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } output = "逾時"; return -999; }
-            // The second, bounded wait gives the asynchronous readers time to deliver their last
-            // lines before the buffer is read.
-            p.WaitForExit(3000);
+            // Only the parameterless wait also waits for the asynchronous readers to deliver their
+            // last lines, so it runs before the buffer is read.
+            p.WaitForExit();
             lock (sb) output = sb.ToString();
             return p.ExitCode;
         }
@@ -247,8 +247,9 @@ public static class Core
     static IEnumerable<string> UserHives()
     {
         // Only loaded account hives whose names start with S-1-5-21- are returned, and their
-        // "_Classes" companion hives are left out.
-        return Registry.Users.GetSubKeyNames().Where(n => n.StartsWith("S-1-5-21-") && !n.EndsWith("_Classes"));
+        // "_Classes" companion hives are left out. Key names compare without case, as the
+        // registry does.
+        return Registry.Users.GetSubKeyNames().Where(n => n.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase) && !n.EndsWith("_Classes", StringComparison.OrdinalIgnoreCase));
     }
 
     // ---------- 檢查 ----------

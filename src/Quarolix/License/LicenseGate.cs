@@ -26,8 +26,9 @@ namespace Quarolix.License {
     /// product, since the licence and state file names come from the product name.
     /// </summary>
     public sealed class LicenseGate {
-        public const string Url = "https://lic.vendor.example/api/v1/license";
-        public const string RebindKeyUrl = "https://lic.vendor.example/api/v1/rebind-key";
+        // QUAROLIX_LIC_SERVER（例如 http://127.0.0.1:8765）換掉伺服器的位址
+        public static readonly string Url = (Environment.GetEnvironmentVariable("QUAROLIX_LIC_SERVER") ?? "https://lic.vendor.example") + "/api/v1/license";
+        public static readonly string RebindKeyUrl = (Environment.GetEnvironmentVariable("QUAROLIX_LIC_SERVER") ?? "https://lic.vendor.example") + "/api/v1/rebind-key";
         public const string RebindPageUrl = "https://lic.vendor.example/rebind";
         public const string LineId = "example_id";
         public const string LineUrl = "https://line.me/ti/p/~example_id";
@@ -1091,5 +1092,30 @@ namespace Quarolix.License {
             { "main", Hex("c1710db7312b6f13a3993271ce7e4753f5431b860427205e8b98bca94c0ccad7") },
             { "trial", Hex("1e1ee228c60ceb30948b97c6ccd90dcc8f84e4d0b214568f4b6d08b05e24981a") }
         };
+    }
+
+    /// <summary>
+    /// One licence server reply as Fetch read it; Apply reads every text field without null
+    /// checks, and ServerUtc stays MinValue when the reply had no usable server_time.
+    /// </summary>
+    public sealed class LicFetch {
+        public bool Reached;
+        public string Status = "";
+        public string Blob = "";
+        public string Error = "";
+        public string ShopUrl = "";
+        public string ShopText = "";
+        public DateTime ServerUtc = DateTime.MinValue;
+    }
+
+    /// <summary>
+    /// One rebind-key reply; Key is set only when Ok, and Url keeps the built-in page unless the
+    /// server gave an https link.
+    /// </summary>
+    public sealed class RebindKeyResult {
+        public bool Ok;
+        public string Key = "";
+        public string Message = "";
+        public string Url = LicenseGate.RebindPageUrl;
     }
 }

@@ -12,8 +12,6 @@ using System.Globalization;
 using System.Text;
 using System.Web.Script.Serialization;
 
-public enum Status { Ok, Bad, Warn }
-
 namespace Quarolix.License
 {
     // ============================================================
@@ -147,5 +145,60 @@ namespace Quarolix.License
         }
 
         public static readonly string[] PromoProducts = new[] { "vcredist", "defenderon" };
+    }
+
+    // ============================================================
+    //  LicRules — POLICY：由授權內容與狀態決定模式
+    // ============================================================
+    internal static class LicRules
+    {
+        public const int OfflineMaxDays = 14;   // 有授權時，多久沒連上伺服器就受限
+        public const int GraceDays = 3;         // 從沒拿到授權時的離線寬限
+
+        /// <summary>
+        /// A server block wins over everything. Without a licence the first days are a grace
+        /// period. A trial counts down to its end date and needs no server contact; every other
+        /// kind needs a server confirmation within OfflineMaxDays, and an unknown kind is a plan.
+        /// Days are counted on the Taiwan calendar date.
+        /// </summary>
+        public static LicMode Decide(string kind, DateTime? expires, string blocked, DateTime now,
+            DateTime? lastOk, DateTime firstSeen, out int days)
+        {
+            days = 0;
+            if (blocked == "suspended") return LicMode.Suspended;
+            if (blocked == "revoked") return LicMode.Revoked;
+            if (string.IsNullOrEmpty(kind))
+                return (now - firstSeen).TotalDays <= GraceDays ? LicMode.Pending : LicMode.NeedOnline;
+            DateTime today = TwDate(now);
+            if (expires.HasValue) days = (expires.Value.Date - today).Days;
+            if (kind == "trial")
+                return days < 0 ? LicMode.Expired : LicMode.Trial;
+            // 從沒確認過也算太久沒連線
+            if (!lastOk.HasValue || (now - lastOk.Value).TotalDays > OfflineMaxDays) return LicMode.OfflineTooLong;
+            if (kind == "full") return LicMode.Full;
+            if (kind == "gift") return LicMode.Gift;
+            return days < 0 ? LicMode.PlanExpired : LicMode.Plan;
+        }
+
+        public static bool IsLocked(LicMode m)
+        {
+            return m == LicMode.Expired || m == LicMode.Suspended || m == LicMode.Revoked
+                || m == LicMode.OfflineTooLong || m == LicMode.NeedOnline || m == LicMode.PlanExpired;
+        }
+
+        // 時鐘往回調不算：取三者最晚
+        public static DateTime EffectiveNow(DateTime now, DateTime lastSeen, DateTime serverTime)
+        {
+            DateTime t = now;
+            if (lastSeen > t) t = lastSeen;
+            if (serverTime > t) t = serverTime;
+            return t;
+        }
+
+        // 台灣（UTC+8）的日期
+        public static DateTime TwDate(DateTime utc)
+        {
+            return utc.AddHours(8).Date;
+        }
     }
 }
