@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Quarolix.License;
+using Xunit;
+
+public class LicenseTests
+{
+    [Fact]
+    public void DecideBranchesTheSelfTestLeavesOpen()
+    {
+        var now = new DateTime(2026, 12, 1, 4, 0, 0, DateTimeKind.Utc);
+        int days;
+        Assert.Equal(LicMode.OfflineTooLong, LicRules.Decide("gift", null, null, now, now.AddDays(-15), now, out days));
+        Assert.Equal(LicMode.Expired, LicRules.Decide("trial", new DateTime(2026, 11, 30), null, now, null, now, out days));
+        Assert.Equal(LicMode.Plan, LicRules.Decide("monthly", new DateTime(2026, 12, 11), null, now, now, now, out days));
+        Assert.Equal(10, days);
+        Assert.Equal(LicMode.Suspended, LicRules.Decide("trial", new DateTime(2026, 12, 20), "suspended", now, now, now, out days));
+        Assert.Equal(new DateTime(2026, 12, 2), LicRules.TwDate(new DateTime(2026, 12, 1, 16, 0, 0, DateTimeKind.Utc)));
+    }
+
+    static string B64u(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+
+    static string Token(string json, byte[] sig) { return B64u(Encoding.UTF8.GetBytes(json)) + "." + B64u(sig); }
+
+    [Fact]
+    public void CheckRejectsMalformedAndUnsignedLicences()
+    {
+        string why;
+        Assert.Null(XyLicense.Check("abc", LicenseGate.Keys, "defenderon", "h", "s", out why));
+        Assert.Equal("格式錯誤", why);
+        Assert.Null(XyLicense.Check(B64u(new byte[] { 0xC3, 0x28 }) + "." + B64u(new byte[64]), LicenseGate.Keys, "defenderon", "h", "s", out why));
+        Assert.Equal("格式錯誤", why);
+        Assert.Null(XyLicense.Check(Token("{\"key\":\"other\",\"v\":1}", new byte[64]), LicenseGate.Keys, "defenderon", "h", "s", out why));
+        Assert.Equal("不認得的簽章鑰", why);
+        Assert.Null(XyLicense.Check(Token("{\"key\":\"main\",\"v\":1,\"kind\":\"full\"}", new byte[64]), LicenseGate.Keys, "defenderon", "h", "s", out why));
+        Assert.Equal("簽章不符", why);
+    }
+
+    [Fact]
+    public void Ed25519VerifiesRfc8032Test1()
+    {
+        var pub = LicenseGate.Hex("d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a");
+        var sig = LicenseGate.Hex("e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e065224901555fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b");
+        Assert.True(XyEd25519.Verify(pub, new byte[0], sig));
+        sig[10] ^= 1;
+        Assert.False(XyEd25519.Verify(pub, new byte[0], sig));
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void LicenseCheckReportsTheServerAnswer()
+    {
+        var dir = Support.TempDir();
+        int port = FreePort();
+        var http = new HttpListener();
+        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        http.Start();
+        string asked = null;
+        var server = new Thread(() =>
+        {
+            var c = http.GetContext();
+            asked = c.Request.Url.AbsolutePath;
+            var body = Encoding.UTF8.GetBytes("{\"status\":\"none\",\"server_time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
+            c.Response.OutputStream.Write(body, 0, body.Length);
+            c.Response.Close();
+        });
+        server.Start();
+        try
+        {
+            var report = Path.Combine(dir, "ok.txt");
+            Assert.Equal(0, Support.Run("http://127.0.0.1:" + port, "/licensecheck", report));
+            Assert.Equal("/api/v1/license", asked);
+            var text = File.ReadAllText(report, Encoding.UTF8);
+            Assert.Contains("status=none", text);
+            Assert.Contains("伺服器上沒有這台電腦的授權", text);
+        }
+        finally { http.Close(); }
+
+        var none = Path.Combine(dir, "none.txt");
+        Assert.Equal(1, Support.Run("http://127.0.0.1:" + FreePort(), "/licensecheck", none));
+        Assert.Contains("連到伺服器  False", File.ReadAllText(none, Encoding.UTF8));
+    }
+}
