@@ -96,16 +96,19 @@ public class ProgramTests
             var before = XyTheme.P;
             var menu = XyTheme.Menu(f.ApplyTheme);
             var items = menu.Items.Cast<ToolStripMenuItem>().ToList();
-            items.First(i => i.Text != before.Name).PerformClick();
-            var now = XyTheme.P;
-            Assert.NotSame(before, now);
-            Assert.Equal(now.Bg, f.BackColor);
-            var rows = Support.Field<ListView>(f, "list").Items.Cast<ListViewItem>().Select(i => i.ForeColor).ToArray();
-            Assert.Equal(new[] { now.Green, now.Red, now.Warn }, rows);
-            XyTheme.P = before;
-            XyTheme.Load();
-            Assert.Same(now, XyTheme.P);
-            items.First(i => i.Text == before.Name).PerformClick();
+            try
+            {
+                items.First(i => i.Text != before.Name).PerformClick();
+                var now = XyTheme.P;
+                Assert.NotSame(before, now);
+                Assert.Equal(now.Bg, f.BackColor);
+                var rows = Support.Field<ListView>(f, "list").Items.Cast<ListViewItem>().Select(i => i.ForeColor).ToArray();
+                Assert.Equal(new[] { now.Green, now.Red, now.Warn }, rows);
+                XyTheme.P = before;
+                XyTheme.Load();
+                Assert.Same(now, XyTheme.P);
+            }
+            finally { items.First(i => i.Text == before.Name).PerformClick(); }   // 還原使用者的選擇
         }
     }
 }
