@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Quarolix.License;
 using Xunit;
 
@@ -92,5 +93,67 @@ public class LicenseTests
         var none = Path.Combine(dir, "none.txt");
         Assert.Equal(1, Support.Run("http://127.0.0.1:" + FreePort(), "/licensecheck", none));
         Assert.Contains("連到伺服器  False", File.ReadAllText(none, Encoding.UTF8));
+    }
+
+    static void Pump(Func<bool> until)
+    {
+        for (int i = 0; i < 1500 && !until(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(until(), "等不到授權檢查結束");
+    }
+
+    [Fact]
+    public void LicenceBarAndRecheckFollowTheServerCheck()
+    {
+        int port = FreePort();
+        var hold = new ManualResetEvent(false);
+        var http = new HttpListener();
+        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        http.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var c = http.GetContext();
+                    hold.WaitOne();   // 第一次檢查先卡住，等視窗按下「重新檢查」
+                    var body = Encoding.UTF8.GetBytes("{\"status\":\"none\",\"server_time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }
+            }
+            catch (Exception) { }   // 關掉 listener 就結束
+        }) { IsBackground = true }.Start();
+        var url = typeof(LicenseGate).GetField("Url");
+        var was = url.GetValue(null);
+        url.SetValue(null, "http://127.0.0.1:" + port + "/api/v1/license");   // 等同 QUAROLIX_LIC_SERVER
+        try
+        {
+            Support.WithLicenceState("{}", path =>
+            {
+                using (var f = ProgramTests.Open())
+                {
+                    f.License.CheckAsync(null);   // 像啟動時的檢查
+                    LicenseDialog.ShowFor(f.License, 1f, null, null);
+                    using (var dialog = Application.OpenForms.OfType<LicenseDialog>().Single())
+                    {
+                        var check = Support.Field<Button>(dialog, "btnCheck");
+                        check.PerformClick();
+                        hold.Set();
+                        Pump(() => !f.License.Checking);
+                        Assert.Equal("🔑 授權：尚未登記　（點這裡看授權）", Support.Field<LinkLabel>(f, "lblLic").Text);
+                        Assert.True(check.Enabled);
+                        check.PerformClick();
+                        Pump(() => check.Enabled);
+                        Assert.Equal("伺服器上沒有這台電腦的授權", Support.Field<Label>(dialog, "lblMsg").Text);
+                    }
+                }
+            });
+        }
+        finally
+        {
+            url.SetValue(null, was);
+            http.Close();
+        }
     }
 }

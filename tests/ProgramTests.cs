@@ -9,7 +9,7 @@ using Xunit;
 
 public class ProgramTests
 {
-    static MainForm Open()
+    internal static MainForm Open()
     {
         MainForm.NoLicenseStart = true;
         var f = new MainForm(false);
@@ -39,6 +39,21 @@ public class ProgramTests
         foreach (var png in new[] { "main.png", "lic.png" })
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(dir, png)).Take(4).ToArray());
         Assert.NotEqual(0, Support.Run(null, "/licshot", Path.Combine(dir, "x.png"), "NoSuchMode"));
+    }
+
+    [Fact]
+    public void SelfTestAndShotKeepTheSavedLicenceState()
+    {
+        var firstSeen = DateTime.UtcNow.AddDays(-6).ToString("yyyy-MM-ddTHH:mm:ssZ");
+        Support.WithLicenceState("{\"firstSeen\":\"" + firstSeen + "\",\"blocked\":\"suspended\"}", path =>
+        {
+            var dir = Support.TempDir();
+            Assert.Equal(0, Support.Run(null, "/selftest", Path.Combine(dir, "r.txt")));
+            Assert.Equal(0, Support.Run(null, "/shot", Path.Combine(dir, "s.png"), "Full"));
+            var state = File.ReadAllText(path);
+            Assert.Contains("\"firstSeen\":\"" + firstSeen + "\"", state);
+            Assert.Contains("\"blocked\":\"suspended\"", state);
+        });
     }
 
     [Fact]

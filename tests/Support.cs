@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
+using Quarolix.License;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -55,6 +56,15 @@ static class Support
             Assert.True(p.WaitForExit(120000), "Security.exe 沒有結束");
             return p.ExitCode;
         }
+    }
+
+    // 本機的授權狀態檔先換成 json，跑完 run 放回原樣（本來沒有就刪掉）
+    public static void WithLicenceState(string json, Action<string> run)
+    {
+        var path = new LicenseGate(null, MainForm.LicProduct, "", "", "").StatePath;
+        var old = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        try { File.WriteAllText(path, json); run(path); }
+        finally { if (old != null) File.WriteAllBytes(path, old); else File.Delete(path); }
     }
 
     public static T Field<T>(object o, string name)

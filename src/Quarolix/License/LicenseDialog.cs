@@ -125,6 +125,9 @@ namespace Quarolix.License
             btnCheck = Btn("重新檢查", x, y, bw, bh); x += bw + gap;
             btnCheck.Click += delegate
             {
+                // A check already under way never calls back, so the button stays usable and
+                // that check's Changed repaints the window.
+                if (gate.Checking) { lblMsg.Text = "已在連線中，結果會自動顯示。"; return; }
                 // The button stays disabled until the callback reports back, so checks can't
                 // overlap.
                 btnCheck.Enabled = false; lblMsg.Text = "連線中…";

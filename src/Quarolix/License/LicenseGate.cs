@@ -247,7 +247,7 @@ namespace Quarolix.License {
             return v as string;
         }
 
-        private void LoadState() {
+        internal void LoadState() {
             try {
                 if (File.Exists(StatePath)) {
                     // A file that does not parse to a JSON object leaves the current dictionary in
@@ -384,11 +384,11 @@ namespace Quarolix.License {
             ThreadPool.QueueUserWorkItem(delegate(object unused) {
                 LicFetch r = Fetch(id, product, ver);
                 try {
-                    // Apply runs on the UI thread, and the busy flag is cleared only after it
-                    // finishes, so Checking stays true while the result is being applied.
+                    // Apply runs on the UI thread, and the busy flag is cleared before it, so the
+                    // Changed that Apply raises shows the result, not the check in progress.
                     ui.BeginInvoke(new MethodInvoker(delegate {
-                        string msg = Apply(r);
                         Interlocked.Exchange(ref checking, 0);
+                        string msg = Apply(r);
                         if (done != null) { done(msg); }
                     }));
                 } catch {
