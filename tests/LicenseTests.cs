@@ -61,24 +61,38 @@ public class LicenseTests
         return port;
     }
 
+    // 127.0.0.1:port 上的授權伺服器：每個請求都回 status none，回答前先等 hold 放行；asked 收到問的路徑
+    static HttpListener AnswerNone(int port, ManualResetEvent hold, Action<string> asked)
+    {
+        var http = new HttpListener();
+        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        http.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var c = http.GetContext();
+                    asked(c.Request.Url.AbsolutePath);
+                    hold.WaitOne();
+                    var body = Encoding.UTF8.GetBytes("{\"status\":\"none\",\"server_time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }
+            }
+            catch (Exception) { }   // 關掉 listener 就結束
+        }) { IsBackground = true }.Start();
+        return http;
+    }
+
     [Fact]
     public void LicenseCheckReportsTheServerAnswer()
     {
         var dir = Support.TempDir();
         int port = FreePort();
-        var http = new HttpListener();
-        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        http.Start();
         string asked = null;
-        var server = new Thread(() =>
-        {
-            var c = http.GetContext();
-            asked = c.Request.Url.AbsolutePath;
-            var body = Encoding.UTF8.GetBytes("{\"status\":\"none\",\"server_time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
-            c.Response.OutputStream.Write(body, 0, body.Length);
-            c.Response.Close();
-        });
-        server.Start();
+        var http = AnswerNone(port, new ManualResetEvent(true), p => asked = p);
         try
         {
             var report = Path.Combine(dir, "ok.txt");
@@ -105,25 +119,8 @@ public class LicenseTests
     public void LicenceBarAndRecheckFollowTheServerCheck()
     {
         int port = FreePort();
-        var hold = new ManualResetEvent(false);
-        var http = new HttpListener();
-        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        http.Start();
-        new Thread(() =>
-        {
-            try
-            {
-                while (true)
-                {
-                    var c = http.GetContext();
-                    hold.WaitOne();   // 第一次檢查先卡住，等視窗按下「重新檢查」
-                    var body = Encoding.UTF8.GetBytes("{\"status\":\"none\",\"server_time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
-                    c.Response.OutputStream.Write(body, 0, body.Length);
-                    c.Response.Close();
-                }
-            }
-            catch (Exception) { }   // 關掉 listener 就結束
-        }) { IsBackground = true }.Start();
+        var hold = new ManualResetEvent(false);   // 第一次檢查先卡住，等視窗按下「重新檢查」
+        var http = AnswerNone(port, hold, p => { });
         var url = typeof(LicenseGate).GetField("Url");
         var was = url.GetValue(null);
         url.SetValue(null, "http://127.0.0.1:" + port + "/api/v1/license");   // 等同 QUAROLIX_LIC_SERVER
