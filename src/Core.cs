@@ -601,14 +601,14 @@ public static class Core
             });
         }
         // 3) 行程在不在跑
-        bool running = System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(tray)).Length > 0;
+        bool running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(tray)).Length > 0;
         // The process is looked up by the tray file's name without extension.
         if (!running)
         {
             probs.Add("圖示程式沒在跑");
             // The tray program is started by passing its quoted path to explorer.exe. Success is
             // logged without checking that it stayed running.
-            acts.Add(log => { System.Diagnostics.Process.Start(Path.Combine(Win, "explorer.exe"), "\"" + tray + "\""); log("  已重新啟動右下角圖示程式"); });
+            acts.Add(log => { Process.Start(Path.Combine(Win, "explorer.exe"), "\"" + tray + "\""); log("  已重新啟動右下角圖示程式"); });
         }
         // Distinct collapses repeated text, for example when several hives report the same
         // disabled startup flag.
