@@ -357,7 +357,7 @@ public static class Core
                 var v = k.GetValue(n);
                 // Only integer values are judged. Each one found adds its name to the report and a
                 // delete action that captures its own root, path and name and sets NeedReboot.
-                if (v is int && BadPolicy(path, n, (int)v)) { var nn = n; names.Add(nn); acts.Add(log => { Reg.Del(root, path, nn, log); NeedReboot = true; }); }
+                if (v is int && BadPolicy(path, n, (int)v)) { names.Add(n); acts.Add(log => { Reg.Del(root, path, n, log); NeedReboot = true; }); }
             }
             // The walk recurses into every subkey, so the path passed to BadPolicy is always the
             // full path below the machine root.
@@ -372,10 +372,9 @@ public static class Core
         foreach (var r in PolRoots) WalkPolicy(LM, r, acts, names);
         // HideSCAHealth is checked in the machine Explorer policy key and in the same key of every
         // loaded account hive.
-        foreach (var h in new[] { new KeyValuePair<RegistryKey, string>(LM, DISALLOW) }.Concat(
+        foreach (var kv in new[] { new KeyValuePair<RegistryKey, string>(LM, DISALLOW) }.Concat(
             UserHives().Select(sid => new KeyValuePair<RegistryKey, string>(Registry.Users, sid + @"\Software\Microsoft\Windows\CurrentVersion\Policies\Explorer"))))
         {
-            var kv = h;
             // Any nonzero value is flagged. Deleting it does not set NeedReboot, unlike the
             // Defender policy deletions.
             if (ToInt(Reg.Get(kv.Key, kv.Value, "HideSCAHealth")) != 0)
@@ -429,14 +428,13 @@ public static class Core
         var names = new List<string>();
         foreach (var n in new[] { "DisableAntiSpyware", "DisableAntiVirus", "PassiveMode" })
         {
-            var nn = n;
             // A missing value reads as 0 through ToInt, so only values explicitly set to nonzero
             // are reported.
-            if (ToInt(Reg.Get(LM, WD, nn)) != 0)
+            if (ToInt(Reg.Get(LM, WD, n)) != 0)
             {
-                names.Add(nn);
+                names.Add(n);
                 // The switch is set to 0 instead of being deleted, and a restart is flagged.
-                acts.Add(log => { Reg.Set(LM, WD, nn, 0, RegistryValueKind.DWord, log); NeedReboot = true; });
+                acts.Add(log => { Reg.Set(LM, WD, n, 0, RegistryValueKind.DWord, log); NeedReboot = true; });
             }
         }
         var item = names.Count == 0
@@ -466,10 +464,9 @@ public static class Core
             }
         // The DisallowRun list is read for the machine and for every loaded account hive. A key
         // that can't be opened is skipped.
-        foreach (var h in new[] { new KeyValuePair<RegistryKey, string>(LM, @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer\DisallowRun") }
+        foreach (var kv in new[] { new KeyValuePair<RegistryKey, string>(LM, @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer\DisallowRun") }
             .Concat(UserHives().Select(sid => new KeyValuePair<RegistryKey, string>(Registry.Users, sid + @"\Software\Microsoft\Windows\CurrentVersion\Policies\Explorer\DisallowRun"))))
         {
-            var kv = h;
             RegistryKey k;
             try { k = kv.Key.OpenSubKey(kv.Value); } catch { continue; }
             if (k == null) continue;
@@ -584,10 +581,9 @@ public static class Core
             acts.Add(log => Reg.Set(LM, RUN, "SecurityHealth", val, RegistryValueKind.ExpandString, log));
         }
         // 2) StartupApproved 停用旗標
-        foreach (var h in new[] { new KeyValuePair<RegistryKey, string>(LM, APPROVED) }.Concat(UserHives()
+        foreach (var kv in new[] { new KeyValuePair<RegistryKey, string>(LM, APPROVED) }.Concat(UserHives()
             .Select(sid => new KeyValuePair<RegistryKey, string>(Registry.Users, sid + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run"))))
         {
-            var kv = h;
             // The machine StartupApproved key and each loaded account's key are checked
             // separately. Each one whose first byte has bit 0 set gets its own repair.
             var data = Reg.Get(kv.Key, kv.Value, "SecurityHealth") as byte[];
@@ -814,7 +810,6 @@ public static class Core
         // Tried records the names of items whose fixes were run. It decides the final message and
         // the restart decision below.
         var tried = new HashSet<string>();
-        List<Item> after = null;
         // A second pass lets fixes that depend on earlier ones, such as preferences that need a
         // running service, take effect.
         for (int pass = 1; pass <= 2; pass++)
@@ -838,7 +833,7 @@ public static class Core
         }
         // The final scan is returned whether or not any fix ran, so the caller always shows
         // current states.
-        after = Scan();
+        var after = Scan();
         // 服務在跑、即時保護也開著，又沒改過服務啟動設定，就不必重開機
         var rt = after.FirstOrDefault(i => i.Name == "即時保護");
         var ok = after.FirstOrDefault(i => i.Name == "服務執行中");

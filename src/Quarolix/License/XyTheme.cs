@@ -52,9 +52,8 @@ namespace Quarolix.License
         public static ContextMenuStrip Menu(Action<XyPal> apply)
         {
             var menu = new ContextMenuStrip();
-            foreach (var pal in All)
+            foreach (var p in All)
             {
-                var p = pal;
                 var item = new ToolStripMenuItem(p.Name);
                 item.Click += delegate
                 {
